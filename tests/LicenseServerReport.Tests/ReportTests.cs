@@ -87,11 +87,11 @@ namespace LicenseServerReport.Tests
 		public void DetailListsEachIssuedCalWithItsOsVersionAndExpiryDate()
 		{
 			string issued = """
-				{ "KeyPackId": 2, "LicenseStatus": 2, "sIssuedToComputer": "WS001", "ExpirationDate": "20270301093000.000000+000" },
-				{ "KeyPackId": 2, "LicenseStatus": 4, "sIssuedToComputer": "WS002", "ExpirationDate": "20270301093000.000000+000" }
+				{ "KeyPackId": 7, "LicenseStatus": 2, "sIssuedToComputer": "WS001", "ExpirationDate": "20270301093000.000000+000" },
+				{ "KeyPackId": 7, "LicenseStatus": 4, "sIssuedToComputer": "WS002", "ExpirationDate": "20270301093000.000000+000" }
 				""";
 			var (exitCode, output) = Run(Network(new[] { "LS01" }, new string[0],
-				LicenseServer("ls01", 2, KeyPack(2, 2, 0, "2003", 5), issued, ReportEntry("CORP\\\\alice"))), "detail");
+				LicenseServer("ls01", 2, KeyPack(7, 2, 0, "2003", 5), issued, ReportEntry("CORP\\\\alice"))), "detail");
 			var (_, empty) = Run(Network(new[] { "LS02" }, new string[0], LicenseServer("ls02", 2, "")), "Detail");
 
 			Assert.Equal(0, exitCode);
