@@ -359,14 +359,19 @@ namespace LicenseServerReport
 					// pack.
 					ObjectQuery DetailCalWQL = new ObjectQuery("SELECT * FROM Win32_TSLicenseKeyPack WHERE KeyPackId='" + Convert.ToInt32(ElIssuedCAL.Properties["KeyPackId"].Value.ToString(), LocalNumberFormat) + "'");
 					ManagementObjectSearcher query1b = new ManagementObjectSearcher(TsManagementScope, DetailCalWQL); 					
-                    if (query1b.Get().Count == 0)
-                        return;
-
 					foreach (ManagementObject TsCALDetail in query1b.Get())
 					{
 						// If several key packs match, the last one read sets the version.
 						OsVersion = TsCALDetail.Properties["ProductVersion"].Value.ToString();
 					}
+
+					// Counted by its key pack's version; with no key pack found it is counted in no slot.
+					if (OsVersion != null && OsVersion.Contains("2000"))
+						this.PerDeviceTSCALIssued[0]++;
+					else if (OsVersion != null && OsVersion.Contains("2003"))
+						this.PerDeviceTSCALIssued[1]++;
+					else if (OsVersion != null && OsVersion.Contains("2008"))
+						this.PerDeviceTSCALIssued[2]++;
 
 					this.PerDeviceTSCAL.Enqueue(new TSCAL(	ElIssuedCAL.Properties["sIssuedToComputer"].Value.ToString(),
 															"Per Device",

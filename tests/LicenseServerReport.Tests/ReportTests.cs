@@ -52,6 +52,9 @@ namespace LicenseServerReport.Tests
 		static string KeyPack(int id, int keyPackType, int productType, string version, int total) =>
 			$$"""{ "KeyPackId": {{id}}, "KeyPackType": {{keyPackType}}, "ProductType": {{productType}}, "ProductVersion": "Windows Server {{version}}", "TotalLicenses": {{total}} }""";
 
+		static string IssuedLicense(int keyPackId, string computer) =>
+			$$"""{ "KeyPackId": {{keyPackId}}, "LicenseStatus": 2, "sIssuedToComputer": "{{computer}}", "ExpirationDate": "20270301093000.000000+000" }""";
+
 		static string ReportEntry(string user) =>
 			$$"""{ "User": "{{user}}", "ProductVersion": "Windows Server 2008", "ExpirationDate": "20270115120000.000000+000" }""";
 
@@ -101,6 +104,36 @@ namespace LicenseServerReport.Tests
 			Assert.DoesNotContain("WS002", ls01);
 			Assert.Contains("No Per User CAL Issued", empty);
 			Assert.Contains("No Per Device CAL Issued", empty);
+		}
+
+		[Fact]
+		public void PerDeviceIssuedAndAvailableFollowTheIssuedLicensesByOsVersion()
+		{
+			var (_, output) = Run(Network(new[] { "LS01", "LS02" }, new string[0],
+				LicenseServer("ls01", 2, KeyPack(1, 2, 0, "2000", 5) + ", " + KeyPack(2, 2, 0, "2008", 25),
+					string.Join(", ", IssuedLicense(1, "WS001"), IssuedLicense(2, "WS002"), IssuedLicense(2, "WS003"))),
+				LicenseServer("ls02", 2, KeyPack(3, 2, 0, "2008", 10), IssuedLicense(3, "WS004"))), "Summary");
+
+			string ls01 = Server(output, "LS01");
+			Assert.Contains("Windows Server 2000:\n           Installed: 5    Issued:1  Available:4", ls01);
+			Assert.Contains("Windows Server 2003:\n           Installed: 0    Issued:0  Available:0", ls01);
+			Assert.Contains("Windows Server 2008:\n           Installed: 25    Issued:2  Available:23", ls01);
+			string summary = output.Substring(output.IndexOf("SUMMARY OF ALL LICENSE SERVER"));
+			Assert.Contains("Windows Server 2000\n               Installed: 5  Issued: 1     Available: 4", summary);
+			Assert.Contains("Windows Server 2008\n               Installed: 35  Issued: 3     Available: 32", summary);
+		}
+
+		[Fact]
+		public void AnIssuedLicenseWithoutItsKeyPackIsListedAndTheOnesAfterItToo()
+		{
+			var (_, output) = Run(Network(new[] { "LS01" }, new string[0],
+				LicenseServer("ls01", 2, KeyPack(7, 2, 0, "2003", 5), IssuedLicense(99, "WS001") + ", " + IssuedLicense(7, "WS002"))), "Detail");
+
+			string ls01 = Server(output, "LS01");
+			Assert.Contains($"Machine Name: WS001      OS Version:      ExpiryDate:{new DateTime(2027, 3, 1, 9, 30, 0)}", ls01);
+			Assert.Contains("Machine Name: WS002      OS Version:Windows Server 2003", ls01);
+			Assert.Contains("Installed: 0    Issued:0", ls01);
+			Assert.Contains("Installed: 5    Issued:1  Available:4", ls01);
 		}
 
 		[Fact]
