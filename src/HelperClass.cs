@@ -58,16 +58,17 @@ namespace LicenseServerReport
             // If the value is found in some other manner and there are multiple elements in the
             // array with the same value, the method returns a non-negative number
             // but it is not guaranteed to be the first occurrence of value.    
-            DirectoryEntry rootDSE      = new DirectoryEntry("LDAP://RootDSE");
+            using DirectoryEntry rootDSE      = new DirectoryEntry("LDAP://RootDSE");
             // Enterprise license servers are published in the configuration partition, so the
             // search starts at its root.
-            DirectoryEntry TsDEntConfig = new DirectoryEntry("LDAP://" + rootDSE.Properties["configurationNamingContext"].Value);
-            DirectorySearcher mySearcher = new DirectorySearcher(TsDEntConfig);
+            using DirectoryEntry TsDEntConfig = new DirectoryEntry("LDAP://" + rootDSE.Properties["configurationNamingContext"].Value);
+            using DirectorySearcher mySearcher = new DirectorySearcher(TsDEntConfig);
             mySearcher.Filter = (@"(CN=TS-Enterprise-License-Server)");
 
-            foreach (SearchResult result in mySearcher.FindAll())
+            using SearchResultCollection results = mySearcher.FindAll();
+            foreach (SearchResult result in results)
             {
-                DirectoryEntry ADUser = new DirectoryEntry(result.Path);
+                using DirectoryEntry ADUser = new DirectoryEntry(result.Path);
 
 
                 // siteServer can hold several values. Each value is a distinguished name of a
@@ -78,7 +79,7 @@ namespace LicenseServerReport
 
                 foreach (object o in values)
                 {
-                    DirectoryEntry x = new DirectoryEntry("LDAP://" + o.ToString());
+                    using DirectoryEntry x = new DirectoryEntry("LDAP://" + o.ToString());
 
                     if (x != null)
                     {
@@ -136,9 +137,10 @@ namespace LicenseServerReport
                 ManagementScope TsManagementScope = new ManagementScope(GetTSLicenseServer, connOptions);
                 TsManagementScope.Connect();  
 
-                // Creating the class object is the actual check. An exception here leads to false.
+                // Binding the class object with Get() is the actual check. An exception here leads to false.
                 ManagementClass mc =    new ManagementClass(GetTSLicenseServer);
-                // If License Server is not installed, it will raise an exception, Will be caught by the catch below
+                mc.Get();
+                // If License Server is not installed, Get() will raise an exception, Will be caught by the catch below
                 // otherwise IsLicenserServerInstalled = true
 
                 return true;

@@ -7,7 +7,8 @@ using Stubs;
 
 namespace System.DirectoryServices
 {
-	public class DirectoryEntry
+	// Holds no connection, so Dispose has nothing to release.
+	public class DirectoryEntry : IDisposable
 	{
 		internal readonly string DistinguishedName;
 
@@ -25,6 +26,8 @@ namespace System.DirectoryServices
 				return new PropertyCollection(attributes);
 			}
 		}
+
+		public void Dispose() { }
 	}
 
 	public class PropertyCollection
@@ -52,7 +55,7 @@ namespace System.DirectoryServices
 		}
 	}
 
-	public class DirectorySearcher
+	public class DirectorySearcher : IDisposable
 	{
 		readonly DirectoryEntry searchRoot;
 
@@ -65,12 +68,12 @@ namespace System.DirectoryServices
 		public string Filter { get; set; }
 
 		// Each entry at or under the search root whose attribute, or whose first RDN, holds the value.
-		public List<SearchResult> FindAll()
+		public SearchResultCollection FindAll()
 		{
 			string[] condition = Filter.Trim('(', ')').Split('=', 2);
 			string attribute = condition[0].Trim(), value = condition[1].Trim();
 			string root = searchRoot.DistinguishedName;
-			List<SearchResult> results = new List<SearchResult>();
+			SearchResultCollection results = new SearchResultCollection();
 
 			foreach (KeyValuePair<string, Dictionary<string, PropertyValueCollection>> entry in Network.Current.Directory)
 			{
@@ -82,6 +85,13 @@ namespace System.DirectoryServices
 			}
 			return results;
 		}
+
+		public void Dispose() { }
+	}
+
+	public class SearchResultCollection : List<SearchResult>, IDisposable
+	{
+		public void Dispose() { }
 	}
 
 	public class SearchResult

@@ -167,6 +167,12 @@ namespace System.Management
 		{
 			Machine = path.Machine();
 			ClassName = path.RelativePath;
+			Get();
+		}
+
+		// Binds the class again: it must still be on its machine.
+		public void Get()
+		{
 			if (!Machine.ContainsKey(ClassName))
 				throw new ManagementException(ManagementStatus.NotFound, "Not found");
 		}
