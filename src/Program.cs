@@ -17,11 +17,11 @@ namespace LicenseServerReport
 
 		static int Main(string[] args)
 		{
-            ArrayList list_LS_dns                = new ArrayList();
+            ArrayList list_LS_netbios            = new ArrayList();
 
 			ArrayList list_LS_netbios_installed  = new ArrayList();
 
-            ArrayList LicenseServerInforamtion   = new ArrayList();
+            ArrayList LicenseServerInformation   = new ArrayList();
 			
 			string ReportType = "Summary";
 			
@@ -45,10 +45,10 @@ namespace LicenseServerReport
 			}
 
             // Get all the machines acting as License Servers in forest
-            HelperClass.GetAllLicenseServersInForest(list_LS_dns);
+            HelperClass.GetAllLicenseServersInForest(list_LS_netbios);
 
             // Check if Terminal Server License is installed on these servers
-            foreach (string ls in list_LS_dns)
+            foreach (string ls in list_LS_netbios)
             {
                 // Only names where the WMI license server class can be bound go on to be queried
                 // in full.
@@ -58,11 +58,11 @@ namespace LicenseServerReport
 
             foreach (string ls_netbios in list_LS_netbios_installed)
             {
-                LicenseServerInforamtion.Add(new TSLicenseServer(ls_netbios));
+                LicenseServerInformation.Add(new TSLicenseServer(ls_netbios));
             }
 
             // The printer matches the report type with a lower-case "detail" substring test.
-            HelperClass.PrintLicenseServerReport(ReportType.ToLower(new System.Globalization.CultureInfo("en-US")), LicenseServerInforamtion);
+            HelperClass.PrintLicenseServerReport(ReportType.ToLower(new System.Globalization.CultureInfo("en-US")), LicenseServerInformation);
             return 0;
 		}
     }
