@@ -68,25 +68,25 @@ namespace LicenseServerReport
             using SearchResultCollection results = mySearcher.FindAll();
             foreach (SearchResult result in results)
             {
-                using DirectoryEntry ADUser = new DirectoryEntry(result.Path);
+                using DirectoryEntry LicenseServerEntry = new DirectoryEntry(result.Path);
 
 
                 // siteServer can hold several values. Each value is a distinguished name of a
                 // server object.
-                int valuecount = ADUser.Properties["siteServer"].Count;
+                int valuecount = LicenseServerEntry.Properties["siteServer"].Count;
                 object[] values = new object[valuecount];
-                ADUser.Properties["siteServer"].CopyTo(values, 0);
+                LicenseServerEntry.Properties["siteServer"].CopyTo(values, 0);
 
                 foreach (object o in values)
                 {
-                    using DirectoryEntry x = new DirectoryEntry("LDAP://" + o.ToString());
+                    using DirectoryEntry SiteServerEntry = new DirectoryEntry("LDAP://" + o.ToString());
 
-                    if (x != null)
+                    if (SiteServerEntry != null)
                     {
                         // A negative result means the name is not yet in the list.
-                        if ((LSList.BinarySearch(GetNetBiosMachineName(x.Properties["dNSHostName"].Value.ToString().ToLower(new System.Globalization.CultureInfo("en-US"))))) < 0)
+                        if ((LSList.BinarySearch(GetNetBiosMachineName(SiteServerEntry.Properties["dNSHostName"].Value.ToString().ToLower(new System.Globalization.CultureInfo("en-US"))))) < 0)
                         {
-                            LSList.Add(GetNetBiosMachineName(x.Properties["dNSHostName"].Value.ToString().ToLower(new System.Globalization.CultureInfo("en-US"))));
+                            LSList.Add(GetNetBiosMachineName(SiteServerEntry.Properties["dNSHostName"].Value.ToString().ToLower(new System.Globalization.CultureInfo("en-US"))));
                             // The list is sorted again after each add so the next BinarySearch
                             // stays correct.
                             LSList.Sort();
