@@ -24,7 +24,7 @@ namespace LicenseServerReport
             }
             catch (ActiveDirectoryOperationException e)
             {
-                Console.WriteLine("Error: {0}", e.Message.ToString());
+                Console.WriteLine("Error: {0}", e.Message);
                 // Without a forest the tool cannot continue, so the whole process exits with code
                 // 1.
                 Environment.Exit(1);
@@ -148,7 +148,7 @@ namespace LicenseServerReport
             catch (ManagementException e)
             {
                 Console.WriteLine("Unable to verify if License Server is installed on {0}", MachineName);
-                Console.WriteLine("Got Following Error : {0}", e.Message.ToString());
+                Console.WriteLine("Got Following Error : {0}", e.Message);
                 return false;
             }
             catch (Exception e)
